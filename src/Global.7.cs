@@ -206,7 +206,7 @@ namespace elriDor
                         {
                             // Only the GARVANEX merchant also gets the two CalreRix layouts. Every
                             // other merchant falls through to the standard pair.
-                            if (SOPaymentDetails[0].MerchantID.Trim().Equals(this.GARVANEXMerchantID))
+                            if (SOPaymentDetails[0].MerchantID.Trim().Equals(this.CSCMerchantID))
                             {
                                 XlsReportViewer.LocalReport.ReportPath = Application.StartupPath + "\\SOPaymentReport.rdlc";
                                 PdfReportViewer.LocalReport.ReportPath = Application.StartupPath + "\\SOPaymentReportPDF.rdlc";
@@ -285,7 +285,7 @@ namespace elriDor
 
                     // The CalreRix reports reuse the same data source. They get no
                     // FeeColumnVisibility parameter, only the two merchant user flags.
-                    if (SOPaymentDetails[0].MerchantID.Trim().Equals(this.GARVANEXMerchantID))
+                    if (SOPaymentDetails[0].MerchantID.Trim().Equals(this.CSCMerchantID))
                     {
                         PdfReportViewerCalreRix.LocalReport.DataSources.Clear();
                         XlsReportViewerCalreRix.LocalReport.DataSources.Clear();
@@ -541,9 +541,9 @@ namespace elriDor
                         for (int i = 0; i < receives.Count(); i++)
                         {
                             // This is a substring test: an address matches if it appears anywhere
-                            // inside GARVANEXEmail. Matching addresses are grouped into one
+                            // inside CSCEmail. Matching addresses are grouped into one
                             // message and all others into a second.
-                            if (GARVANEXEmail.ToUpper().Trim().Contains(receives[i].ToUpper().Trim()))
+                            if (CSCEmail.ToUpper().Trim().Contains(receives[i].ToUpper().Trim()))
                             {
                                 GARVANEXReceiver = GARVANEXReceiver + receives[i] + ",";
                             }
@@ -572,9 +572,9 @@ namespace elriDor
 
 
                                 // This is an exact match, unlike the grouping above. The GARVANEX
-                                // attachment set is used only when that group equals GARVANEXEmail
+                                // attachment set is used only when that group equals CSCEmail
                                 // in full; otherwise the group gets every attachment.
-                                if (GARVANEXEmail.ToUpper().Trim().Equals(allToReceivers[i].ToUpper().Trim()))
+                                if (CSCEmail.ToUpper().Trim().Equals(allToReceivers[i].ToUpper().Trim()))
                                 {
                                     FileStream fileStreamGARVANEX = null;
                                     if (!string.IsNullOrEmpty(AttachementPath))

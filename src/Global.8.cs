@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Web.Script.Serialization;
 using elriDor.Model;
-using elriDor.BO;
 using System.Net.Mail;
 namespace elriDor
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Helpers;
 using elriDor.Model;
-using elriDor.FileIntegration;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 

@@ -1,0 +1,17 @@
+using System;
+
+namespace elriDor.Model
+{
+    public class Wallet
+    {
+        public int UserID { get; set; }
+        public string FullName { get; set; }
+        public string MobileNo { get; set; }
+        public string Number { get; set; }
+        public string Type { get; set; }
+        public decimal MaxBalanceAmount { get; set; }
+        public decimal MaxMonthlyAmountReceived { get; set; }
+        public decimal MaxWeeklyAmountReceived { get; set; }
+        public decimal MaxDailyAmountReceived { get; set; }
+    }
+}
