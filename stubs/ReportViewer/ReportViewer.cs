@@ -3,7 +3,7 @@
 // parameter that the layout does not declare, and renders the layout's tables: "Image" as one JPEG
 // a page at the deviceInfo's page size, "Excel" as a SpreadsheetML sheet. Each table's first row
 // gives the headers and its second row, evaluated for each data row, the values
-// (=Fields!Name.Value expressions or plain text).
+// (=Fields!Name.Value expressions or plain text); a column whose Hidden expression holds is left out.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -100,7 +100,7 @@ namespace Microsoft.Reporting.WinForms
             warnings = new Warning[0];
             XElement device = XElement.Parse(deviceInfo);
             int width = pixels((string)device.Element("PageWidth")), height = pixels((string)device.Element("PageHeight"));
-            int margin = pixels((string)device.Element("MarginLeft")), lineHeight = 22;
+            int margin = pixels((string)device.Element("MarginLeft")), lineHeight = 16;
             List<string[]> lines = new List<string[]>();
             foreach (List<string[]> table in tables())
             {
@@ -158,7 +158,9 @@ namespace Microsoft.Reporting.WinForms
         {
             foreach (XElement tablix in layout().Descendants(rdl + "Tablix"))
             {
-                List<XElement[]> rows = tablix.Descendants(rdl + "TablixRow").Select(r => r.Descendants(rdl + "Value").ToArray()).ToList();
+                List<bool> shown = tablix.Element(rdl + "TablixColumnHierarchy").Descendants(rdl + "TablixMember")
+                    .Select(m => !isHidden((string)m.Descendants(rdl + "Hidden").FirstOrDefault())).ToList();
+                List<XElement[]> rows = tablix.Descendants(rdl + "TablixRow").Select(r => r.Descendants(rdl + "Value").Where((v, i) => shown[i]).ToArray()).ToList();
                 List<string[]> table = new List<string[]> { rows[0].Select(v => v.Value).ToArray() };
                 DataTable data = DataSources.First(d => d.Name == (string)tablix.Element(rdl + "DataSetName")).Value;
                 foreach (DataRow dataRow in data.Rows)
@@ -169,15 +171,27 @@ namespace Microsoft.Reporting.WinForms
             }
         }
 
+        /// <summary>
+        /// A column's Hidden expression, in the one form the layouts use: =Parameters!Name.Value = "Value".
+        /// </summary>
+        private bool isHidden(string expression)
+        {
+            Match test = Regex.Match(expression ?? "", @"^=Parameters!(\w+)\.Value\s*=\s*""(\w*)""$");
+            return test.Success && parameters.ContainsKey(test.Groups[1].Value) && parameters[test.Groups[1].Value] == test.Groups[2].Value;
+        }
+
         private string evaluate(string expression, DataRow row)
         {
             Match field = Regex.Match(expression, @"^=Fields!(\w+)\.Value$");
             return field.Success ? Convert.ToString(row[field.Groups[1].Value]) : expression;
         }
 
+        /// <summary>
+        /// Pages are drawn at 72 dpi, the resolution PDFsharp takes these JPEGs at.
+        /// </summary>
         private static int pixels(string centimeters)
         {
-            return (int)(double.Parse(centimeters.Replace("cm", ""), System.Globalization.CultureInfo.InvariantCulture) / 2.54 * 96);
+            return (int)(double.Parse(centimeters.Replace("cm", ""), System.Globalization.CultureInfo.InvariantCulture) / 2.54 * 72);
         }
     }
 }
