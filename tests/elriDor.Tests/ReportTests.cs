@@ -1,23 +1,114 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using elriDor;
+using elriDor.Model;
 using Xunit;
 
+/// <summary>
+/// The standing-order report: details, logo from Azurite, layouts, PDF and XLS, mail over STARTTLS.
+/// </summary>
 public class ReportTests : Hosts
 {
+    private static string newest(string extension)
+    {
+        return new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "SOReports", DateTime.Now.ToString("yyyy/MM/dd")))
+            .GetFiles("*" + extension).OrderBy(f => f.LastWriteTime).Last().FullName;
+    }
+
     [Fact]
     public void SendSOReportMailsThePdfAndXls()
     {
-        Global g = Loaded("false");
         new SOExecService().tick("false", DateTime.Now);
+        Global g = Loaded("false");
         int mails = Mails().Count;
 
         Assert.Equal("Sent", g.sendSOReport("1000000201", "SOUniqueNumber"));
 
         string mail = Mails().Skip(mails).Single();
-        Assert.Contains("wallet@localhost", mail);
+        Assert.Contains("To: wallet@localhost", mail);
         Assert.Contains("1000000201_Report_Wallet Traders.pdf", mail);
         Assert.Contains("1000000201_Report_Wallet Traders.xls", mail);
+        string pdf = File.ReadAllText(newest(".pdf"));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Matches(@"/Type\s*/Page[^s]", pdf);
+        string xls = File.ReadAllText(newest(".xls"));
+        Assert.Contains("<Data ss:Type=\"String\">1000000201</Data>", xls);
+        Assert.DoesNotContain(">Fee<", xls);
+    }
+
+    [Fact]
+    public void TheCscMerchantsOwnAddressGetsOnlyItsOwnPair()
+    {
+        Execute("update MERCHANT_MASTER set MerchantEmail = 'csc@localhost,cscaccounts@localhost' where MerchantID = 4");
+        new SOExecService().tick("true", DateTime.Today.AddDays(((int)DayOfWeek.Monday - (int)DateTime.Today.DayOfWeek + 7) % 7).AddHours(17));
+        Global g = Loaded("true");
+        int mails = Mails().Count;
+
+        Assert.Equal("Sent", g.sendSOReport("1000000401", "SOUniqueNumber"));
+
+        string[] sent = Mails().Skip(mails).ToArray();
+        string csc = sent.Single(m => m.Contains("To: csc@localhost"));
+        string others = sent.Single(m => m.Contains("To: cscaccounts@localhost"));
+        Assert.Contains("1000000401_ReportCSC_CSC Merchant.pdf", csc);
+        Assert.Contains("1000000401_ReportCSC_CSC Merchant.xls", csc);
+        Assert.DoesNotContain("_Report_CSC Merchant", csc);
+        foreach (string name in new[] { "_Report_CSC Merchant.pdf", "_Report_CSC Merchant.xls", "_ReportCSC_CSC Merchant.pdf", "_ReportCSC_CSC Merchant.xls" })
+        {
+            Assert.Contains(name, others);
+        }
+    }
+
+    [Fact]
+    public void AReportThatCantBeSentGoesToOperations()
+    {
+        Execute("update MERCHANT_MASTER set MerchantEmail = 'owner@elsewhere.example' where MerchantID = 2");
+        new SOExecService().tick("false", DateTime.Now);
+        Global g = Loaded("false");
+        int mails = Mails().Count;
+
+        Assert.Equal("Report Generated but couldnt send it by email", g.sendSOReport("1000000201", "SOUniqueNumber"));
+
+        string mail = Mails().Skip(mails).Single();
+        Assert.Contains("To: operations@localhost", mail);
+        Assert.Contains("Cc: it@localhost", mail);
+        Assert.Contains("Kindly forward attached report(s) to owner@elsewhere.example", mail);
+        Assert.Equal("Couldnt get SOPAymentDetails", g.sendSOReport("0000000000", "SOUniqueNumber"));
+    }
+
+    [Fact]
+    public void CustomizeDataFillsTheMerchantsFieldsAndSkipsABadOne()
+    {
+        Execute("insert into Merchant_Customizations (MerchantID, ObjectFormat, SOReportCustomizations) values"
+            + " (2, 'JSON', '{\"Branch\":\"shop\",\"PAClass\":\"class\",\"PAEvent\":\"event\",\"PAQuantity\":\"qty\"}')");
+        Global g = Loaded("false");
+        List<SOPaymentDetail> details = new List<SOPaymentDetail>
+        {
+            new SOPaymentDetail { MerchantID = "2", type = "WALLETTOUTILITIES", AdditionalInfo = "{\"shop\":\"Limassol\",\"class\":\"5B\",\"event\":\"Trip\"}" },
+            new SOPaymentDetail { MerchantID = "2", type = "WALLETTOUTILITIES", AdditionalInfo = "{not json" },
+            new SOPaymentDetail { MerchantID = "2", type = "WALLETTOMERCHANTPUSH", AdditionalInfo = "{}" }
+        };
+        g.customizeData(details, "SO-1");
+        Assert.Equal(new[] { "Limassol", null, null }, details.Select(d => d.Branch));
+        Assert.Equal(new[] { "5B", null, "OTHER" }, details.Select(d => d.PAClass));
+        Assert.Equal(new[] { "Trip", null, "OTHER" }, details.Select(d => d.PAEvent));
+        Assert.Equal(new[] { "1", null, "1" }, details.Select(d => d.PAQuantity));
+
+        List<SOPaymentDetail> branchCodes = new List<SOPaymentDetail> { new SOPaymentDetail { MerchantID = "1", type = "WALLETTOMERCHANTPUSH", AdditionalInfo = "{\"store_id\":\"S01\"}" } };
+        Assert.Equal("Nicosia Centre", g.customizeData(branchCodes, "SO-2")[0].Branch);
+        Assert.Null(g.customizeData(new List<SOPaymentDetail>(), "SO-3"));
+    }
+
+    [Fact]
+    public void AMismatchedTransactionDateFailsTheReport()
+    {
+        new SOExecService().tick("false", DateTime.Now);
+        Global g = Loaded("false");
+        List<SOPaymentDetail> details = g.getSOPaymentDetails("1000000201", "SOUniqueNumber", "");
+        Assert.NotEqual("error", g.generateRdlcReport(details, false));
+        details[0].TranDateTime = "13-12-2026 10:00";
+        Assert.Equal("error", g.generateRdlcReport(details, false));
     }
 }
