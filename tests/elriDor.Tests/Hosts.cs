@@ -20,6 +20,20 @@ public abstract class Hosts
     private static readonly string root = Path.GetFullPath(Path.Combine(sourceFolder(), "../.."));
     private const string connection = "Host=localhost;Port=55432;Database=elridor;Username=elridor;Password=elridor";
 
+    /// <summary>
+    /// The seven instances are created before any test, as the service creates them at its start:
+    /// under Mono, the SMS client's System.Web.Services swaps the configuration system, and an
+    /// instance created after that finds no connection strings.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void CreateInstances()
+    {
+        foreach (string mode in new[] { "false", "true", "", "EOW", "Scheduled", "EOM", "EOD" })
+        {
+            elriDor.Global.getInstance(mode);
+        }
+    }
+
     protected Hosts()
     {
         Execute("drop schema public cascade; create schema public;"
@@ -87,5 +101,13 @@ public abstract class Hosts
         g.setAccounts(new Dictionary<string, string> { { "IXRIRIODescription", g.getSysAccounts()[0].Description }, { "IXRIRIOAccountNo", g.getSysAccounts()[0].AccountNo } });
         g.APIToken = null;
         return g;
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }
