@@ -94,13 +94,7 @@ namespace elriDor
             try
             {
                 g.Log("SOExecService", "START", "Tick of mode " + mode, DateTime.Now);
-                g.setSOConfigUtilities(toDictionary(g, g.getSOConfig()));
-                g.setSysConfigUtilities(toDictionary(g, g.getSysConfig()));
-                g.setSMSConfigUtilities(toDictionary(g, g.getSMSConfig()).ToDictionary(p => p.Key, p => Convert.ToString(p.Value)));
-                g.setUtilities(g.getAppUtilities().ToDictionary(u => u.utilityKey, u => u.utilityValue));
-                g.setServiceUtilities(new Dictionary<string, object> { { "isProduction", g.isServiceOnProduction() } });
-                SysAccount account = g.getSysAccounts().First();
-                g.setAccounts(new Dictionary<string, string> { { "IXRIRIODescription", account.Description }, { "IXRIRIOAccountNo", account.AccountNo } });
+                loadSettings(g);
                 if (g.isTrace)
                 {
                     g.Log("SOExecService", "Settings", g.getMemberVariables(), DateTime.Now);
@@ -115,6 +109,20 @@ namespace elriDor
             {
                 g.Log("SOExecService", "ERROR", "Tick of mode " + mode + " - Exception message : " + ex.Message, DateTime.Now);
             }
+        }
+
+        /// <summary>
+        /// Hands the instance its settings from the database. Throws when one can't be read.
+        /// </summary>
+        internal static void loadSettings(Global g)
+        {
+            g.setSOConfigUtilities(toDictionary(g, g.getSOConfig()));
+            g.setSysConfigUtilities(toDictionary(g, g.getSysConfig()));
+            g.setSMSConfigUtilities(toDictionary(g, g.getSMSConfig()).ToDictionary(p => p.Key, p => Convert.ToString(p.Value)));
+            g.setUtilities(g.getAppUtilities().ToDictionary(u => u.utilityKey, u => u.utilityValue));
+            g.setServiceUtilities(new Dictionary<string, object> { { "isProduction", g.isServiceOnProduction() } });
+            SysAccount account = g.getSysAccounts().First();
+            g.setAccounts(new Dictionary<string, string> { { "IXRIRIODescription", account.Description }, { "IXRIRIOAccountNo", account.AccountNo } });
         }
 
         private static Dictionary<string, object> toDictionary(Global g, object settings)

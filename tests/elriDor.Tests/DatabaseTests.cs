@@ -177,5 +177,9 @@ public class DatabaseTests : Hosts
 
         Assert.Equal("Nicosia Centre", g.getMerchantBranchByBranchCode(1, "S01"));
         Assert.Equal("S99", g.getMerchantBranchByBranchCode(1, "S99"));
+
+        Assert.True(g.In("EOM", "EOW", "EOM"));
+        Assert.False(g.In(3, 1, 2));
+        Assert.Throws<ArgumentNullException>(() => g.In(1, (int[])null));
     }
 }

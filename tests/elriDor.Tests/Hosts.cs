@@ -93,12 +93,7 @@ public abstract class Hosts
     internal static elriDor.Global Loaded(string isEOBD)
     {
         elriDor.Global g = elriDor.Global.getInstance(isEOBD);
-        g.setSOConfigUtilities(g.deserializeJSON<Dictionary<string, object>>(g.serializeToJSON(g.getSOConfig())));
-        g.setSysConfigUtilities(g.deserializeJSON<Dictionary<string, object>>(g.serializeToJSON(g.getSysConfig())));
-        g.setSMSConfigUtilities(g.deserializeJSON<Dictionary<string, object>>(g.serializeToJSON(g.getSMSConfig())).ToDictionary(p => p.Key, p => Convert.ToString(p.Value)));
-        g.setUtilities(g.getAppUtilities().ToDictionary(u => u.utilityKey, u => u.utilityValue));
-        g.setServiceUtilities(new Dictionary<string, object> { { "isProduction", g.isServiceOnProduction() } });
-        g.setAccounts(new Dictionary<string, string> { { "IXRIRIODescription", g.getSysAccounts()[0].Description }, { "IXRIRIOAccountNo", g.getSysAccounts()[0].AccountNo } });
+        elriDor.SOExecService.loadSettings(g);
         g.APIToken = null;
         return g;
     }
