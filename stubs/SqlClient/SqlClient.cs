@@ -108,7 +108,7 @@ namespace System.Data.SqlClient
         /// "returning col", format(getDate(),'yyyyMMddHHmmssfff') the same 17 digits from the
         /// server's clock, and statements run together as one batch are parted with ";".
         /// </summary>
-        internal static string rewrite(string sql)
+        private static string rewrite(string sql)
         {
             string tail = "";
             Match top = Regex.Match(sql, @"\btop\s+(\d+)\s*\.?", RegexOptions.IgnoreCase);
