@@ -102,6 +102,23 @@ public class ReportTests : Hosts
     }
 
     [Fact]
+    public void EachReportKindRendersWithItsOwnLayout()
+    {
+        new SOExecService().tick("false", DateTime.Now);
+        Global g = Loaded("false");
+        foreach (var kind in new[] { ("PAREPORT", "WALLETTOMERCHANTPUSH", "Class"), ("CYTENEXREPORT", "WALLETTOUTILITIES", "Guardian"),
+            ("REDNETREPORT", "WALLETTOMERCHANTPUSH", "Branch"), ("GTCREPORT", "WALLETTOMERCHANTPUSH", "ACCA paper"), ("GCSREPORT", "WALLETTOMERCHANTPUSH", "School"),
+            ("", "WALLETTOUTILITIES", "Bill no"), ("", "WALLETTOVELTAVEL", "Reference") })
+        {
+            List<SOPaymentDetail> details = g.getSOPaymentDetails("1000000201", "SOUniqueNumber", "");
+            details.ForEach(d => { d.ReportType = kind.Item1; d.type = kind.Item2; });
+            string[] paths = g.generateRdlcReport(details, true).Split(',');
+            Assert.Equal(2, paths.Length);
+            Assert.Contains(">" + kind.Item3 + "<", File.ReadAllText(paths[1]));
+        }
+    }
+
+    [Fact]
     public void AMismatchedTransactionDateFailsTheReport()
     {
         new SOExecService().tick("false", DateTime.Now);
