@@ -17,13 +17,14 @@ values ('ixriRio settlement account', 'maSVNAv+AhNV456tO1DZRMj+hc6M/a6wwxvFac52m
 
 insert into Utilities (utilityKey, utilityValue, isProduction) values
     ('astroBankApiURI', 'http://localhost:58080', false), ('client_id', 'soexec-client', false), ('client_secret', 'soexec-secret', false),
-    ('grant_type', 'password', false), ('scope', 'payments', false), ('username', 'ixririo', false), ('password', 'bank-password', false),
+    ('grant_type', 'password', false), ('scope', 'payments', false), ('username', 'ixririo', false), ('password', 'bank+pass&word', false),
     ('POSTToken', '/oauth2/token', false), ('POSTInitiatePayment', '/payments', false), ('POSTSubmitPayment', '/payments/PaymentID/submit', false),
     ('GETPayment', '/payments/PaymentID', false),
     ('PRODUCTION_astroBankApiURI', 'http://localhost:58080', true), ('PRODUCTION_client_id', 'soexec-client', true),
     ('PRODUCTION_client_secret', 'soexec-secret', true), ('PRODUCTION_grant_type', 'password', true), ('PRODUCTION_scope', 'payments', true),
-    ('PRODUCTION_username', 'ixririo', true), ('PRODUCTION_password', 'bank-password', true), ('PRODUCTION_POSTToken', '/oauth2/token', true),
-    ('PRODUCTION_POSTInitiatePayment', '/payments', true), ('PRODUCTION_POSTSubmitPayment', '/payments/PaymentID/submit', true);
+    ('PRODUCTION_username', 'ixririo', true), ('PRODUCTION_password', 'bank+pass&word', true), ('PRODUCTION_POSTToken', '/oauth2/token', true),
+    ('PRODUCTION_POSTInitiatePayment', '/payments', true), ('PRODUCTION_POSTSubmitPayment', '/payments/PaymentID/submit', true),
+    ('PRODUCTION_GETPayment', '/payments/PaymentID', true);
 
 insert into MAIL_Parameters (SMTP_IP, SMTP_Port, MAIL_FROM) values ('localhost', 2525, 'soexec@localhost');
 insert into Blob_SAS_Tokens (SAS_Token, Token_Status, System) values ('http://127.0.0.1:10000/devstoreaccount1/merchantlogos?sv=2018-03-28&ss=b&srt=sco&sp=rwdlac&se=2099-12-31T00%3A00%3A00Z&sig=igOpEEm5K7J1cVhOd6s%2BqtoYb3yjByMDmcLhbS5dEw4%3D', 'Active', 'BO');

@@ -47,7 +47,7 @@ namespace elriDor
                 if (queryResult != 1)
                 {
                     Boolean redo = true;
-                    while (redo)
+                    for (int tries = 0; redo && tries < 3; tries++)
                     {
                         redo = logTextFile(eventName, eventType, description, date);
                     }
@@ -58,7 +58,7 @@ namespace elriDor
             {
                 logTextFile("ERROR", "Exception in LogService Function", ex.Message, DateTime.Now);
                 Boolean redo = true;
-                while (redo)
+                for (int tries = 0; redo && tries < 3; tries++)
                 {
                     redo = logTextFile(eventName, eventType, description, date);
                 }
@@ -74,13 +74,14 @@ namespace elriDor
         }
         public Boolean logTextFile(String eventName, String eventType, String description, DateTime date)
         {
+            FileStream txtFile = null;
             try
             {
                 String executePath = Path.GetDirectoryName(Application.ExecutablePath);
                 String logPath = executePath + "/SOExec_Logs/" + DateTime.Now.ToString("yyyy") + "/" + DateTime.Now.ToString("MM") + "/" + DateTime.Now.ToString("dd");
                 Directory.CreateDirectory(logPath);
                 String filePath = logPath + "/" + DateTime.Now.ToString("dd") + ".txt";
-                FileStream txtFile = new FileStream(filePath, FileMode.Append, FileAccess.Write);
+                txtFile = new FileStream(filePath, FileMode.Append, FileAccess.Write);
                 StringBuilder sb = new StringBuilder();
                 sb.Append("eventName : ").Append(eventName).Append(", eventType : ").Append(eventType).Append(", description : \"").Append(description).Append("\", date : ").Append(date);
                 StreamWriter sw = new StreamWriter(txtFile);
@@ -92,6 +93,13 @@ namespace elriDor
             catch (Exception)
             {
                 return true;
+            }
+            finally
+            {
+                if (txtFile != null)
+                {
+                    txtFile.Close();
+                }
             }
         }
 

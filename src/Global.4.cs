@@ -401,7 +401,6 @@ namespace elriDor
                 else
                 {
                     soMinAmmount = new Dictionary<string, decimal>();
-                    soMinAmmount.Add("1", 2);
                 }
                 myConnection.Close();
                 if (isTrace)
@@ -682,7 +681,7 @@ namespace elriDor
                             ChargingOption = beneficiaryDetails.BeneficiaryBankName.ToUpper().Contains("ASTRO") ? "" : "OUR",
                             ContactPhoneNumber = ContactPhoneNumber,
                             DetailsofPayment = SOPayment.TranType != null && SOPayment.TranType.ToUpper().Equals("WALLETTOUTILITIES") && SOPayment.SOType.Equals("RT") ?
-                            "BILL NUMBER " + (SOPayment.PaymentDetails.Length > 15 ? SOPayment.PaymentDetails.Substring(0, 12).Replace(Environment.NewLine, "") : SOPayment.PaymentDetails.Replace(Environment.NewLine, "")) :
+                            "BILL NUMBER " + (SOPayment.PaymentDetails.Length > 15 ? SOPayment.PaymentDetails.Substring(0, 15).Replace(Environment.NewLine, "") : SOPayment.PaymentDetails.Replace(Environment.NewLine, "")) :
                             "SO From ixriRio-" + SOPayment.ExecutionDateOfPayment,
                             EndToEndId = "SO - " + SOPayment.TransactionUniqueNumber.Substring(6),
                             InstrId = "SO - " + SOPayment.TransactionUniqueNumber.Substring(6),

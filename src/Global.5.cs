@@ -99,13 +99,13 @@ namespace elriDor
                 generatedWord = generatedWord.Replace("Ε", "E");
                 generatedWord = generatedWord.Replace("Ζ", "Z");
                 generatedWord = generatedWord.Replace("Η", "I");
-                generatedWord = generatedWord.Replace("Θ", "Z");
+                generatedWord = generatedWord.Replace("Θ", "TH");
                 generatedWord = generatedWord.Replace("Ι", "I");
                 generatedWord = generatedWord.Replace("Κ", "K");
                 generatedWord = generatedWord.Replace("Λ", "L");
                 generatedWord = generatedWord.Replace("Μ", "M");
                 generatedWord = generatedWord.Replace("Ν", "N");
-                generatedWord = generatedWord.Replace("Χ", "X");
+                generatedWord = generatedWord.Replace("Ξ", "X");
                 generatedWord = generatedWord.Replace("Ο", "O");
                 generatedWord = generatedWord.Replace("Π", "P");
                 generatedWord = generatedWord.Replace("Ρ", "R");
@@ -122,9 +122,10 @@ namespace elriDor
                 generatedWord = generatedWord.Replace("Ί", "Ι");      // tonos over capital
                 generatedWord = generatedWord.Replace("Ό", "Ο");      // tonos over capital
                 generatedWord = generatedWord.Replace("Ώ", "Ω");      // tonos over capital
+                generatedWord = generatedWord.Replace("Ύ", "Υ");      // tonos over capital
 
                 generatedWord = generatedWord.Replace("A", "Α");
-                generatedWord = generatedWord.Replace("B", "Β");
+                generatedWord = generatedWord.Replace("B", "ΜΠ");
                 generatedWord = generatedWord.Replace("G", "Γ");
                 generatedWord = generatedWord.Replace("D", "Δ");
                 generatedWord = generatedWord.Replace("E", "Ε");
@@ -135,7 +136,7 @@ namespace elriDor
                 generatedWord = generatedWord.Replace("L", "Λ");
                 generatedWord = generatedWord.Replace("M", "Μ");
                 generatedWord = generatedWord.Replace("N", "Ν");
-                generatedWord = generatedWord.Replace("X", "Χ");
+                generatedWord = generatedWord.Replace("X", "Ξ");
                 generatedWord = generatedWord.Replace("O", "Ο");
                 generatedWord = generatedWord.Replace("P", "Π");
                 generatedWord = generatedWord.Replace("R", "Ρ");
@@ -216,7 +217,7 @@ namespace elriDor
                 generatedWord = generatedWord.Replace("Λ", "L");
                 generatedWord = generatedWord.Replace("Μ", "M");
                 generatedWord = generatedWord.Replace("Ν", "N");
-                generatedWord = generatedWord.Replace("Χ", "X");
+                generatedWord = generatedWord.Replace("Ξ", "X");
                 generatedWord = generatedWord.Replace("Ο", "O");
                 generatedWord = generatedWord.Replace("Π", "P");
                 generatedWord = generatedWord.Replace("Ρ", "R");
@@ -676,7 +677,9 @@ namespace elriDor
                 // place. A null list throws here, and the method returns "error".
                 transactions.Sort();
                 Log("CheckCreditLimits", "START", "Transactions : " + serializeToJSON(transactions) + ", amount = " + amount + ", wallet : " + serializeToJSON(wallet), DateTime.Now);
-                // With an empty list the loop never runs and "" is returned whatever the amount.
+                // The amount itself comes first as a row of now (added to the caller's list too),
+                // so it is checked against every window even when the user has no credits in it.
+                transactions.Insert(0, new elriDor.Model.Transaction { TimeStampTreated = DateTime.Now });
                 for (int i = 0; i < transactions.Count; i++)
                 {
                     // Every transaction is added to the total, including those older than the
@@ -684,12 +687,10 @@ namespace elriDor
                     // transactions of 30 and 40 within the month. The total is 80 after the first
                     // (no hit) and 120 after the second, which returns "monthly limit exceeded".
                     transactionTotal += transactions[i].CrAmount;
-                    // A zero limit means that window is not enforced. The windows are tried in the
-                    // order monthly, weekly, daily, and only the first matching one is tested.
-                    // Because the last week lies inside the last month, weekly limits are tested
-                    // only when the monthly limit is zero, and daily limits only when both earlier
-                    // limits are zero. A TimeStampTreated of DateTime.MinValue falls in no window,
-                    // so such a row adds to the total but triggers no check.
+                    // A zero limit means that window is not enforced. The windows are tested in the
+                    // order monthly, weekly, daily, each one that the row falls in, and the first
+                    // limit exceeded is returned. A TimeStampTreated of DateTime.MinValue falls in
+                    // no window, so such a row adds to the total but triggers no check.
                     if (wallet.MaxMonthlyAmountReceived != decimal.Zero && transactions[i].TimeStampTreated > DateTime.Now.AddMonths(-1)) // monthly window
                     {
                         if (transactionTotal > wallet.MaxMonthlyAmountReceived)
@@ -698,7 +699,7 @@ namespace elriDor
                             break;
                         }
                     }
-                    else if (wallet.MaxWeeklyAmountReceived != decimal.Zero && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7)) // weekly window
+                    if (wallet.MaxWeeklyAmountReceived != decimal.Zero && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-7)) // weekly window
                     {
                         if (transactionTotal > wallet.MaxWeeklyAmountReceived)
                         {
@@ -706,7 +707,7 @@ namespace elriDor
                             break;
                         }
                     }
-                    else if (wallet.MaxDailyAmountReceived != decimal.Zero && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1)) // daily window
+                    if (wallet.MaxDailyAmountReceived != decimal.Zero && transactions[i].TimeStampTreated > DateTime.Now.AddDays(-1)) // daily window
                     {
                         if (transactionTotal > wallet.MaxDailyAmountReceived)
                         {

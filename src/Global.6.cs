@@ -244,6 +244,7 @@ namespace elriDor
                     if ((!dr.HasRows))
                     {
                         no_rows_returned_flag = true;
+                        dr.Close();
                     }
                     else
                     {
@@ -257,9 +258,8 @@ namespace elriDor
 
                     }
 
-                    // When the procedure returns no rows the reader is never closed here, and
-                    // Rollback is called while it may still be open; any failure there falls into
-                    // the catch below.
+                    // When the procedure returns no rows the reader is closed above as well, so
+                    // that Rollback can run.
                     if ((!no_rows_returned_flag))
                     {
                         // commit transaction - all is good
@@ -465,6 +465,7 @@ namespace elriDor
                     if ((!dr.HasRows))
                     {
                         no_rows_returned_flag = true;
+                        dr.Close();
                     }
                     else
                     {

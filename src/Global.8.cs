@@ -72,11 +72,12 @@ namespace elriDor
                         cmd.Parameters.AddWithValue("@XLSFilePath", XLSFilePath);
                     }
                     SqlDataReader rd = cmd.ExecuteReader();
-                    // In this branch the reader is left open while Rollback runs on the same
-                    // connection; closing it first here would match the non-empty branch.
+                    // The reader is closed in both branches, because Rollback and Commit cannot
+                    // run while a reader is open on the same connection.
                     if (!rd.HasRows)
                     {
                         _Empty = true;
+                        rd.Close();
                     }
                     else
                     {

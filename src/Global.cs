@@ -206,6 +206,7 @@ namespace elriDor
                 HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
                 StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                 string strResponse = sr.ReadToEnd();
+                sr.Close();
 
                 // added stays empty if an exception came before logging. It is "0" or "error" when
                 // no row was created. In those cases there is no row to update, so the response is
@@ -242,6 +243,7 @@ namespace elriDor
                 {
                     StreamReader sr = new StreamReader(httpResponse.GetResponseStream(), Encoding.GetEncoding("UTF-8"));
                     strResponse = sr.ReadToEnd();
+                    sr.Close();
                 }
                if (!string.IsNullOrEmpty(added) && !added.Equals("0") && !added.Equals("error"))
                {
@@ -546,9 +548,10 @@ namespace elriDor
             string jsonSerialized = "";
             foreach (KeyValuePair<string, string> pair in body)
             {
-                jsonSerialized += pair.Key + "=" + pair.Value + "&";
+                jsonSerialized += Uri.EscapeDataString(pair.Key) + "=" + Uri.EscapeDataString(pair.Value) + "&";
             }
-            // This drops the trailing "&". For example, {a:1, b:2} gives "a=1&b=2". An empty
+            // Keys and values are URL-encoded, so "a&b" is sent as "a%26b". This drops the
+            // trailing "&". For example, {a:1, b:2} gives "a=1&b=2". An empty
             // dictionary makes Substring throw ArgumentOutOfRangeException.
             return jsonSerialized.Substring(0, jsonSerialized.Length - 1);
         }
@@ -894,7 +897,7 @@ namespace elriDor
             PRODUCTION_POSTSubmitPayment = utilities["PRODUCTION_POSTSubmitPayment"];
 
             GETPayment = utilities["GETPayment"];
-            PRODUCTION_GETPayment = utilities["GETPayment"];
+            PRODUCTION_GETPayment = utilities["PRODUCTION_GETPayment"];
 
 
         }

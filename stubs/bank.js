@@ -6,7 +6,7 @@ const http = require('http');
 const crypto = require('crypto');
 
 const settings = { client_id: 'soexec-client', client_secret: 'soexec-secret', grant_type: 'password', scope: 'payments',
-  username: 'ixririo', password: 'bank-password', expires_in: 3600 };
+  username: 'ixririo', password: 'bank+pass&word', expires_in: 3600 };
 const tokens = new Map();
 const payments = new Map();
 let control = {};

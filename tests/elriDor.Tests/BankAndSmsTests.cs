@@ -21,14 +21,18 @@ public class BankAndSmsTests : Hosts
     public void ABankStandingOrderIsInitiatedAndSubmitted()
     {
         Global g = Loaded("false");
-        Assert.Equal("Payment Initiation And Submission Completed", g.initiatePayment(bankStandingOrder(g), "RT"));
+        SOPaymentRecord record = bankStandingOrder(g);
+        record.BeneficiaryName = "ΘΕΟΧΑΡΗΣ ΜΠΑΞΕΒΑΝΗΣ ΎΔΡΑ";
+        Assert.Equal("Payment Initiation And Submission Completed", g.initiatePayment(record, "RT"));
         Assert.Equal(1L, Scalar("select count(*) from ExPay_API_Tokens"));
         Assert.Equal("EXECUTED", Scalar("select PaymentStatus from External_Payments where MapToTrans = '1000000101'"));
         Assert.Equal(48.50m, Scalar("select TotalAmount from External_Payments"));
         string request = (string)Scalar("select body from ExPay_API_Requests where URL = '/payments'");
-        Assert.Contains("\"BeneficiaryName\":\"NIKOS KAFENIO LTD\"", request);
+        Assert.Contains("\"BeneficiaryName\":\"THEOCHARIS BAXEVANIS IDRA\"", request);
         Assert.Contains("\"BeneficiaryBankBIC\":\"BCYPCY2N\"", request);
-        Assert.Contains("client_secret=****", (string)Scalar("select body from ExPay_API_Requests where URL = '/oauth2/token'"));
+        // The sample password holds "+" and "&", which reach the bank only URL-encoded.
+        Assert.EndsWith("client_secret=****&grant_type=password&scope=payments&username=ixririo&password=****",
+            (string)Scalar("select body from ExPay_API_Requests where URL = '/oauth2/token'"));
         Assert.Equal(3L, Scalar("select count(*) from ExPay_API_Requests where response <> '' and httpStatus in ('OK', 'Created')"));
     }
 

@@ -30,6 +30,9 @@ public class CoreTests
         Assert.Equal("", g.CheckCreditLimits(received(), 0, new Wallet { MaxWeeklyAmountReceived = 60 }));
         Assert.Equal("weekly limit exceeded", g.CheckCreditLimits(received(), 25, new Wallet { MaxWeeklyAmountReceived = 60 }));
         Assert.Equal("daily limit exceeded", g.CheckCreditLimits(received(), 25, new Wallet { MaxDailyAmountReceived = 60 }));
+        // Each window is enforced whatever the others are, and the amount alone counts too.
+        Assert.Equal("weekly limit exceeded", g.CheckCreditLimits(received(), 25, new Wallet { MaxMonthlyAmountReceived = 1000, MaxWeeklyAmountReceived = 60 }));
+        Assert.Equal("daily limit exceeded", g.CheckCreditLimits(new List<Transaction>(), 70, new Wallet { MaxMonthlyAmountReceived = 1000, MaxDailyAmountReceived = 60 }));
         Assert.Equal("", g.CheckCreditLimits(received(), 1000000, new Wallet()));
         Assert.Equal("error", g.CheckCreditLimits(null, 1, new Wallet()));
     }

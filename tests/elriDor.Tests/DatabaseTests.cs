@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using elriDor;
 using elriDor.Model;
 using Xunit;
@@ -13,11 +16,14 @@ public class DatabaseTests : Hosts
     [Fact]
     public void ATickLoadsTheSettingsAndBeatsTheHeartbeat()
     {
-        Execute("update SOExec_SrvDetails set srv_dateProcessed = '20260101000000000'");
+        Execute("update SOExec_SrvDetails set srv_dateProcessed = '20260101000000000';"
+            + "update Utilities set utilityValue = '/live/payments/PaymentID' where utilityKey = 'PRODUCTION_GETPayment'");
         new SOExecService().tick("true", new DateTime(2026, 12, 13, 17, 0, 0));
         Global g = Global.getInstance("true");
         Assert.Equal("http://localhost:58080", g.astroBankApiURI);
         Assert.Equal("/payments/PaymentID/submit", g.POSTSubmitPayment);
+        Assert.Equal("/payments/PaymentID", g.GETPayment);
+        Assert.Equal("/live/payments/PaymentID", g.PRODUCTION_GETPayment);
         Assert.Equal("http://localhost:58081/ElbaridService.asmx", g.SMSSender);
         Assert.Equal("operations@localhost", g.ixriRioOpEmail);
         Assert.Equal("17", g.EOBDTime);
@@ -51,8 +57,25 @@ public class DatabaseTests : Hosts
     [Fact]
     public void LogWritesSOExecLogs()
     {
-        Global.getInstance("").Log("LogTest", "INFO", "hello", DateTime.Now);
+        Global g = Global.getInstance("");
+        g.Log("LogTest", "INFO", "hello", DateTime.Now);
         Assert.Equal("SOExec", Scalar("select srv_Name from SOExec_Logs where eventName = 'LogTest' and description = 'hello'"));
+
+        // With the database down and the day's log file blocked by a folder of its name, Log gives up.
+        string day = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "SOExec_Logs", DateTime.Now.ToString("yyyy/MM/dd"), DateTime.Now.ToString("dd") + ".txt");
+        string logConString = g.LogConString;
+        try
+        {
+            File.Delete(day);
+            Directory.CreateDirectory(day);
+            g.LogConString = "Host=localhost;Port=1;Database=none;Username=none;Password=none";
+            Assert.True(Task.Run(() => g.Log("LogTest", "INFO", "lost", DateTime.Now)).Wait(30000));
+        }
+        finally
+        {
+            g.LogConString = logConString;
+            Directory.Delete(day);
+        }
     }
 
     [Fact]
@@ -107,9 +130,12 @@ public class DatabaseTests : Hosts
         Assert.Equal(3L, Scalar("select count(*) from transactions where isReconciled = 1 and MerchantID is not null"));
         Assert.Equal(3L, Scalar("select count(*) from SO_History where IsExecuted"));
 
-        Assert.Equal(1L, Scalar("select count(*) from Modules_Notifications where subject = 'Transaction Roll Back-MerchantToWallet Reconciliation'"));
-        Assert.Equal(1L, Scalar("select count(*) from Modules_Notifications where subject = 'Transaction Roll Back-MerchantToAccount Reconciliation'"));
-        Assert.Equal(1L, Scalar("select count(*) from Modules_Notifications where subject = 'Transaction Roll Back-MerchantToIxririo Reconciliation'"));
+        // Each rollback is the one for no rows returned, not the one for an exception.
+        foreach (string kind in new[] { "MerchantToWallet", "MerchantToAccount", "MerchantToIxririo" })
+        {
+            Assert.Equal(1L, Scalar("select count(*) from Modules_Notifications where subject = 'Transaction Roll Back-" + kind + " Reconciliation'"
+                + " and body like 'No rows returned during " + kind + " Transaction reconciliation%'"));
+        }
     }
 
     [Fact]
