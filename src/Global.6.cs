@@ -692,9 +692,8 @@ namespace elriDor
                             string merchantID = (dr["MerchantID"] == DBNull.Value) ? "" : dr["MerchantID"].ToString();
                             string picEx = (dr["ImageUrl"] == DBNull.Value) ? "" : dr["ImageUrl"].ToString();
 
-                            // If the download fails, pic is null, and the MemoryStream below
-                            // throws when the file is not yet cached; that ends the whole call
-                            // with a null result.
+                            // If the download fails, pic is null, nothing is saved, and the rows
+                            // point at a logo file that does not exist.
                             byte[] pic = this.ExportFromContainer(picEx);
 
                             string exepath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
@@ -703,7 +702,7 @@ namespace elriDor
 
                             // A logo already on disk is reused and never downloaded again, so a
                             // changed logo in storage is not picked up until the file is deleted.
-                            if (!System.IO.File.Exists(folderPath + "\\" + "MerchantID" + merchantID + ".jpeg"))
+                            if (pic != null && !System.IO.File.Exists(folderPath + "\\" + "MerchantID" + merchantID + ".jpeg"))
                             {
                                 MemoryStream m = new MemoryStream(pic);
                                 Image im = Image.FromStream(m);
@@ -940,6 +939,13 @@ namespace elriDor
 
                 return null;
 
+            }
+            finally
+            {
+                if (dbConnection.State == ConnectionState.Open)
+                {
+                    dbConnection.Close();
+                }
             }
         }
         /// <summary>

@@ -616,7 +616,20 @@ namespace elriDor
                                 // SSL is always turned on, so the SMTP server must support it on
                                 // the configured port.
                                 smtp.EnableSsl = true;
-                                smtp.Send(mail);
+                                try
+                                {
+                                    smtp.Send(mail);
+                                }
+                                finally
+                                {
+                                    // The attachments' file streams are closed one by one, since
+                                    // disposing the message does not close them on every runtime.
+                                    foreach (Attachment attach in mail.Attachments)
+                                    {
+                                        attach.ContentStream.Close();
+                                    }
+                                    mail.Dispose();
+                                }
                                 send = true;
                             }
                         }

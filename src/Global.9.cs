@@ -44,7 +44,7 @@ namespace elriDor
                                     // The flag is true only when the fees across all rows add up
                                     // to more than zero. A Fee value that decimal.Parse rejects
                                     // throws here, and sendSOReport then returns null.
-                                    string filePath = generateRdlcReport(SOPaymentDetails, (SOPaymentDetails.Select(r => decimal.Parse(r.Fee)).Sum()>decimal.Zero?true:false));
+                                    string filePath = generateRdlcReport(SOPaymentDetailsCustomized, (SOPaymentDetailsCustomized.Select(r => decimal.Parse(r.Fee)).Sum()>decimal.Zero?true:false));
 
                                     if (!string.IsNullOrEmpty(filePath)&&!filePath.ToLower().Equals("error"))
                                     {

@@ -385,7 +385,7 @@ namespace elriDor
                         }
 
                         //Fields for ALDENOR merchnat
-                        if (merchant.SOReportCustomizations.Keys.Contains("ALDENORChildFirstName") || merchant.SOReportCustomizations.Keys.Contains("ALDENORChildLasttName"))
+                        if (merchant.SOReportCustomizations.Keys.Contains("ALDENORChildFirstName") || merchant.SOReportCustomizations.Keys.Contains("ALDENORChildLastName"))
                         {
 
                             foreach (SOPaymentDetail SOPaymentDetail in SOPaymentDetailsCustomized)
@@ -398,11 +398,10 @@ namespace elriDor
                                     {
 
                                         dynamic dynamicAdditionalInfo = Json.Decode("{\"fields\":" + SOPaymentDetail.AdditionalInfo + "}");
-                                        // Both configured names are read even when only one of the
-                                        // two keys triggered this block. A failed lookup falls
-                                        // into the catch below and leaves the name unchanged.
-                                        string customizationALDENORChildFirstName = merchant.SOReportCustomizations["ALDENORChildFirstName"];
-                                        string customizationALDENORChildLastName = merchant.SOReportCustomizations["ALDENORChildLastName"];
+                                        // A name key that is not configured reads as "", a field
+                                        // that no payment has, so that part of the name is empty.
+                                        string customizationALDENORChildFirstName = merchant.SOReportCustomizations.Keys.Contains("ALDENORChildFirstName") ? merchant.SOReportCustomizations["ALDENORChildFirstName"] : "";
+                                        string customizationALDENORChildLastName = merchant.SOReportCustomizations.Keys.Contains("ALDENORChildLastName") ? merchant.SOReportCustomizations["ALDENORChildLastName"] : "";
 
 
                                         string childFirstName = dynamicAdditionalInfo.fields[customizationALDENORChildFirstName];
@@ -495,10 +494,7 @@ namespace elriDor
                                     else if (SOPaymentDetail.type.ToUpper().Contains("WALLETTOMERCH"))
                                     {
 
-                                        // This block runs after the PAClass block, so for direct
-                                        // merchant payments PAClass is "OTHER" whichever block set
-                                        // it.
-                                        SOPaymentDetail.PAClass = "OTHER";
+                                        SOPaymentDetail.RALVORIASchool = "OTHER";
 
                                     }
 
@@ -533,9 +529,7 @@ namespace elriDor
                                     else if (SOPaymentDetail.type.ToUpper().Contains("WALLETTOMERCH"))
                                     {
 
-                                        // This is the same write to PAClass as in the school block
-                                        // above, for direct merchant payments.
-                                        SOPaymentDetail.PAClass = "OTHER";
+                                        SOPaymentDetail.RALVORIAAccountCode = "OTHER";
 
                                     }
                                 }
@@ -590,12 +584,11 @@ namespace elriDor
                                     if (SOPaymentDetail.type.ToUpper().Equals("WALLETTOUTILITIES"))
                                     {
                                         dynamic dynamicAdditionalInfo = Json.Decode("{\"fields\":" + SOPaymentDetail.AdditionalInfo + "}");
-                                        // All three name keys are read even if only one is
-                                        // configured. A failed lookup is caught below, and the
-                                        // student name is then left unchanged.
-                                        string customizationFirstName = merchant.SOReportCustomizations["RALVORIAStudentFName"];
-                                        string customizationLastName = merchant.SOReportCustomizations["RALVORIAStudentLName"];
-                                        string customizationMiddleName = merchant.SOReportCustomizations["RALVORIAStudentMName"];
+                                        // A name key that is not configured reads as "", a field
+                                        // that no payment has, so that part of the name is empty.
+                                        string customizationFirstName = merchant.SOReportCustomizations.Keys.Contains("RALVORIAStudentFName") ? merchant.SOReportCustomizations["RALVORIAStudentFName"] : "";
+                                        string customizationLastName = merchant.SOReportCustomizations.Keys.Contains("RALVORIAStudentLName") ? merchant.SOReportCustomizations["RALVORIAStudentLName"] : "";
+                                        string customizationMiddleName = merchant.SOReportCustomizations.Keys.Contains("RALVORIAStudentMName") ? merchant.SOReportCustomizations["RALVORIAStudentMName"] : "";
 
                                         string firstName = dynamicAdditionalInfo.fields[customizationFirstName];
                                         string lastName = dynamicAdditionalInfo.fields[customizationLastName];
@@ -610,9 +603,7 @@ namespace elriDor
                                     else if (SOPaymentDetail.type.ToUpper().Contains("WALLETTOMERCH"))
                                     {
 
-                                        // Direct merchant payments here write "OTHER" into
-                                        // ALDENORStudentName.
-                                        SOPaymentDetail.ALDENORStudentName = "OTHER";
+                                        SOPaymentDetail.RALVORIAStudentName = "OTHER";
 
                                     }
 

@@ -37,6 +37,8 @@ public class ReportTests : Hosts
         string xls = File.ReadAllText(newest(".xls"));
         Assert.Contains("<Data ss:Type=\"String\">1000000201</Data>", xls);
         Assert.DoesNotContain(">Fee<", xls);
+        // Sending let go of the attached files.
+        File.Open(newest(".xls"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
     }
 
     [Fact]
@@ -64,7 +66,8 @@ public class ReportTests : Hosts
     [Fact]
     public void AReportThatCantBeSentGoesToOperations()
     {
-        Execute("update MERCHANT_MASTER set MerchantEmail = 'owner@elsewhere.example' where MerchantID = 2");
+        // The merchant's logo is missing from storage too: the report goes without it.
+        Execute("update MERCHANT_MASTER set MerchantEmail = 'owner@elsewhere.example', ImageUrl = 'merchantlogos/missing.png' where MerchantID = 2");
         new SOExecService().tick("false", DateTime.Now);
         Global g = Loaded("false");
         int mails = Mails().Count;
@@ -98,6 +101,20 @@ public class ReportTests : Hosts
 
         List<SOPaymentDetail> branchCodes = new List<SOPaymentDetail> { new SOPaymentDetail { MerchantID = "1", type = "WALLETTOMERCHANTPUSH", AdditionalInfo = "{\"store_id\":\"S01\"}" } };
         Assert.Equal("Nicosia Centre", g.customizeData(branchCodes, "SO-2")[0].Branch);
+
+        // Each of these merchant fields gets its own "OTHER" for a direct payment; a name key left out is an empty part.
+        Execute("insert into Merchant_Customizations (MerchantID, ObjectFormat, SOReportCustomizations) values (3, 'JSON', '{\"RALVORIASchool\":\"school\","
+            + "\"RALVORIAAccountCode\":\"code\",\"RALVORIAStudentFName\":\"first\",\"RALVORIAStudentLName\":\"last\",\"ALDENORChildLastName\":\"last\"}')");
+        List<SOPaymentDetail> student = g.customizeData(new List<SOPaymentDetail>
+        {
+            new SOPaymentDetail { MerchantID = "3", type = "WALLETTOUTILITIES", AdditionalInfo = "{\"school\":\"Lyceum\",\"code\":\"A7\",\"first\":\"Ana\",\"last\":\"Ruiz\"}" },
+            new SOPaymentDetail { MerchantID = "3", type = "WALLETTOMERCHANTPUSH", AdditionalInfo = "{}" }
+        }, "SO-4");
+        Assert.Equal(new[] { "Lyceum", "OTHER" }, student.Select(d => d.RALVORIASchool));
+        Assert.Equal(new[] { "A7", "OTHER" }, student.Select(d => d.RALVORIAAccountCode));
+        Assert.Equal(new[] { "Ana  Ruiz", "OTHER" }, student.Select(d => d.RALVORIAStudentName));
+        Assert.Equal(new[] { " Ruiz", "OTHER" }, student.Select(d => d.ALDENORStudentName));
+        Assert.Null(student[1].PAClass);
         Assert.Null(g.customizeData(new List<SOPaymentDetail>(), "SO-3"));
     }
 
