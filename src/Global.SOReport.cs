@@ -44,7 +44,7 @@ namespace elriDor
                                     // The flag is true only when the fees across all rows add up
                                     // to more than zero. A Fee value that decimal.Parse rejects
                                     // throws here, and sendSOReport then returns null.
-                                    string filePath = generateRdlcReport(SOPaymentDetailsCustomized, (SOPaymentDetailsCustomized.Select(r => decimal.Parse(r.Fee)).Sum()>decimal.Zero?true:false));
+                                    string filePath = generateRdlcReport(SOPaymentDetailsCustomized, SOPaymentDetailsCustomized.Select(r => decimal.Parse(r.Fee)).Sum()>decimal.Zero);
 
                                     if (!string.IsNullOrEmpty(filePath)&&!filePath.ToLower().Equals("error"))
                                     {
@@ -177,20 +177,19 @@ namespace elriDor
 
                 com.Parameters.Clear();
                 com.Parameters.AddWithValue("@BeneficiaryIBAN", IBAN);
-                string wb = "";
+                string matchStatus = "";
 
                 sqlData = com.ExecuteReader();
 
                 if (sqlData.HasRows)
                 {
-                    int column = 0;
+                    int rowCount = 0;
                     while (sqlData.Read())
                     {
-                        // The count tracks rows, not columns. Only a single matching row is
-                        // accepted.
-                        column = column + 1;
+                        // Only a single matching row is accepted.
+                        rowCount = rowCount + 1;
                         
-                        if(column == 1)
+                        if(rowCount == 1)
                         {
                             // The result is "BIC,Name", with the institution name cut to at most
                             // 50 characters. A 60-character name keeps its first 50, and a null
@@ -198,14 +197,14 @@ namespace elriDor
                             result = (sqlData["IBAN_BIC"] == DBNull.Value ? "" : sqlData["IBAN_BIC"].ToString()) + "," +
                       (sqlData["Institution_name"] == DBNull.Value ? "" : sqlData["Institution_name"].ToString()).Substring(0, (sqlData["Institution_name"].ToString().Length>50?50: sqlData["Institution_name"].ToString().Length));
 
-                            wb = "1 BICandName found";
+                            matchStatus = "1 BICandName found";
                         }
                         else
                         {
                             // A second row makes the match ambiguous, so the result is cleared and
                             // reading stops. Callers then get "" just as when nothing matched.
                             result = "";
-                            wb = "multiple BICandName found";
+                            matchStatus = "multiple BICandName found";
                             break;
                         }
                     }
@@ -217,7 +216,7 @@ namespace elriDor
                     Log("getBICFromIBAN", "DBConnection", "Closed", DateTime.Now);
                 }
 
-                Log("getBICFromIBAN", "END", "Log : "+wb+", BICandName : " + result, DateTime.Now);
+                Log("getBICFromIBAN", "END", "Log : "+matchStatus+", BICandName : " + result, DateTime.Now);
                 
                 return result;
             }
@@ -247,7 +246,7 @@ namespace elriDor
         /// </summary>
         public List<StandingOrder> getSOsPermerchant(string CurrentMonth,string EODMerchantIDs)
         {
-            StandingOrder SOl = null;
+            StandingOrder standingOrder = null;
             List<StandingOrder> SOs = null;
             SqlCommand com = null;
             SqlConnection con = null;
@@ -299,16 +298,16 @@ namespace elriDor
                 {
                     while (sqlData.Read())
                     {
-                        SOl = new StandingOrder();
+                        standingOrder = new StandingOrder();
 
                         // A null MerchantID or TotalFee becomes 0. A value that int.Parse or
                         // decimal.Parse rejects throws, and the method returns null.
-                        SOl.MerchantID = (sqlData["MerchantID"] == DBNull.Value ? 0 : int.Parse(sqlData["MerchantID"].ToString()));
+                        standingOrder.MerchantID = (sqlData["MerchantID"] == DBNull.Value ? 0 : int.Parse(sqlData["MerchantID"].ToString()));
                         // Leading commas are stripped, so ",12,13" becomes "12,13".
-                        SOl.MapToTrans = (sqlData["MapToTrans"] == DBNull.Value ? "" : sqlData["MapToTrans"].ToString().TrimStart(','));
-                        SOl.TotalFee = (sqlData["TotalFee"] == DBNull.Value ? 0 : decimal.Parse(sqlData["TotalFee"].ToString()));
+                        standingOrder.MapToTrans = (sqlData["MapToTrans"] == DBNull.Value ? "" : sqlData["MapToTrans"].ToString().TrimStart(','));
+                        standingOrder.TotalFee = (sqlData["TotalFee"] == DBNull.Value ? 0 : decimal.Parse(sqlData["TotalFee"].ToString()));
 
-                        SOs.Add(SOl);
+                        SOs.Add(standingOrder);
                     }
 
                 }

@@ -62,8 +62,8 @@ namespace elriDor
                                 // The lookup is an exact, case-sensitive compare, unlike the
                                 // trimmed lowercase match above, so a differently cased row ends
                                 // in the log below.
-                                Predicate<WindowsServiceDescription> UApredicate = (s) => s.srv_name == srvName;
-                                var currentService = elriDorServices.Find(UApredicate);
+                                Predicate<WindowsServiceDescription> isCurrentService = (s) => s.srv_name == srvName;
+                                var currentService = elriDorServices.Find(isCurrentService);
                                 string switchResult = "";
                                 if (currentService != null)
                                 {
@@ -96,14 +96,14 @@ namespace elriDor
                                         // instance does not switch.
                                         var limit = currentService.priority == 0 ? 0 : currentService.priority - 1;
                                         bool startCurrent = false;
-                                        Predicate<WindowsServiceDescription> UApredicate1 = null;
+                                        Predicate<WindowsServiceDescription> isOfPriority = null;
                                         WindowsServiceDescription prevPriorityService = null;
                                         for (int i = 1; i <= limit; i++)
                                         {
                                             // Find runs at once inside this iteration, so the
                                             // lambda sees the current value of i.
-                                            UApredicate1 = (s) => s.priority == i;
-                                            prevPriorityService = elriDorServices.Find(UApredicate1);
+                                            isOfPriority = (s) => s.priority == i;
+                                            prevPriorityService = elriDorServices.Find(isOfPriority);
                                             if (prevPriorityService != null)
                                             {
                                                 //has been down since notification time interval or more - can start current service
