@@ -39,7 +39,7 @@ namespace elriDor
                 PdfReportViewerCalreRix = new ReportViewer();
                 XlsReportViewerCalreRix = new ReportViewer();
                 dsSOPaymentReport DS = new dsSOPaymentReport();
-                DataRow newCustomersRow;
+                DataRow newPaymentRow;
                 // If serialising the list throws, only the record count is logged so that logging
                 // never stops report generation.
                 try { Log("generateRdlcReport", "START", "Payments : " + serializeToJSON(SOPaymentDetails), DateTime.Now); } catch (Exception) { Log("generateRdlcReport", "START", "Couldnt Parse, Payments : " + SOPaymentDetails.Count(), DateTime.Now); }
@@ -55,7 +55,7 @@ namespace elriDor
                     if (!shallBreak)
                     {
                         TransactionType = SOPaymentDetails[i].type;
-                        newCustomersRow = DS.Tables["SOPaymentDetails"].NewRow();
+                        newPaymentRow = DS.Tables["SOPaymentDetails"].NewRow();
                         // Expects "yyyy/MM/dd HH:mm", for example "2-digit month and day, 24-hour
                         // time". The match is not anchored, so any string that contains this
                         // pattern somewhere passes.
@@ -67,53 +67,53 @@ namespace elriDor
                         string[] TransactionDate = m.Success ? SOPaymentDetails[i].TranDateTime.Trim().Split(' ') : null;
                         if (m.Success)
                         {
-                            newCustomersRow["TranDate"] = TransactionDate[0];
-                            newCustomersRow["TranTime"] = TransactionDate[1];
+                            newPaymentRow["TranDate"] = TransactionDate[0];
+                            newPaymentRow["TranTime"] = TransactionDate[1];
 
-                            newCustomersRow["DateTime"] = SOPaymentDetails[i].DateTime;
-                            newCustomersRow["SOReference"] = SOPaymentDetails[i].SOReference;
+                            newPaymentRow["DateTime"] = SOPaymentDetails[i].DateTime;
+                            newPaymentRow["SOReference"] = SOPaymentDetails[i].SOReference;
                             // The format string "#0.00##" keeps between 2 and 4 decimals. For
                             // example, 12.345678 becomes 12.3457 and 5 becomes 5.00. Parsing the
                             // text back gives a decimal with that scale.
-                            newCustomersRow["GrossAmount"] = decimal.Parse(SOPaymentDetails[i].GrossAmount.ToString("#0.00##"));
-                            newCustomersRow["CommissionValue"] = SOPaymentDetails[i].CommissionValue.ToString("#0.00##") + "%";
-                            newCustomersRow["NetAmount"] = decimal.Parse(SOPaymentDetails[i].NetAmount.ToString("#0.00##"));
-                            newCustomersRow["MerchantName"] = SOPaymentDetails[i].MerchantName;
-                            newCustomersRow["MerchantID"] = SOPaymentDetails[i].MerchantID;
-                            newCustomersRow["TranID"] = SOPaymentDetails[i].TranID;
-                            newCustomersRow["TranSimID"] = SOPaymentDetails[i].TranSimID;
+                            newPaymentRow["GrossAmount"] = decimal.Parse(SOPaymentDetails[i].GrossAmount.ToString("#0.00##"));
+                            newPaymentRow["CommissionValue"] = SOPaymentDetails[i].CommissionValue.ToString("#0.00##") + "%";
+                            newPaymentRow["NetAmount"] = decimal.Parse(SOPaymentDetails[i].NetAmount.ToString("#0.00##"));
+                            newPaymentRow["MerchantName"] = SOPaymentDetails[i].MerchantName;
+                            newPaymentRow["MerchantID"] = SOPaymentDetails[i].MerchantID;
+                            newPaymentRow["TranID"] = SOPaymentDetails[i].TranID;
+                            newPaymentRow["TranSimID"] = SOPaymentDetails[i].TranSimID;
                             // Tips, Amount, Fee and Rate arrive as strings. decimal.Parse throws
                             // on empty or non-numeric text, and the outer catch then turns that
                             // into "error".
-                            newCustomersRow["Tips"] = decimal.Parse(SOPaymentDetails[i].Tips).ToString("#0.00##");
-                            newCustomersRow["Amount"] = decimal.Parse(SOPaymentDetails[i].Amount).ToString("#0.00##");
+                            newPaymentRow["Tips"] = decimal.Parse(SOPaymentDetails[i].Tips).ToString("#0.00##");
+                            newPaymentRow["Amount"] = decimal.Parse(SOPaymentDetails[i].Amount).ToString("#0.00##");
                             // The stored path gets a file URI prefix and backslashes. The report
                             // shows it as an external image, which needs EnableExternalImages to
                             // be set further down.
-                            newCustomersRow["ImageURL"] = "file:///" + SOPaymentDetails[i].ImageURL.Replace("/", "\\");
-                            newCustomersRow["PaymentMode"] = SOPaymentDetails[i].PaymentMode;
-                            newCustomersRow["BeneficiaryIBAN"] = SOPaymentDetails[i].BeneficiaryIBAN;
-                            newCustomersRow["BankName"] = SOPaymentDetails[i].BankName;
-                            newCustomersRow["BeneficiaryName"] = SOPaymentDetails[i].BeneficiaryName;
-                            newCustomersRow["MerchantEmail"] = SOPaymentDetails[i].MerchantEmail;
-                            newCustomersRow["NbrOfTransactions"] = SOPaymentDetails[i].NbrOfTransactions;
-                            newCustomersRow["Currency"] = SOPaymentDetails[i].Currency;
-                            newCustomersRow["Branch"] = SOPaymentDetails[i].Branch;
-                            newCustomersRow["MerchantUser"] = SOPaymentDetails[i].MerchantUser;
+                            newPaymentRow["ImageURL"] = "file:///" + SOPaymentDetails[i].ImageURL.Replace("/", "\\");
+                            newPaymentRow["PaymentMode"] = SOPaymentDetails[i].PaymentMode;
+                            newPaymentRow["BeneficiaryIBAN"] = SOPaymentDetails[i].BeneficiaryIBAN;
+                            newPaymentRow["BankName"] = SOPaymentDetails[i].BankName;
+                            newPaymentRow["BeneficiaryName"] = SOPaymentDetails[i].BeneficiaryName;
+                            newPaymentRow["MerchantEmail"] = SOPaymentDetails[i].MerchantEmail;
+                            newPaymentRow["NbrOfTransactions"] = SOPaymentDetails[i].NbrOfTransactions;
+                            newPaymentRow["Currency"] = SOPaymentDetails[i].Currency;
+                            newPaymentRow["Branch"] = SOPaymentDetails[i].Branch;
+                            newPaymentRow["MerchantUser"] = SOPaymentDetails[i].MerchantUser;
                             // A column is switched on if any single record has a value for it, not
                             // only the first record.
                             if (!string.IsNullOrEmpty(SOPaymentDetails[i].MerchantUser))
                             {
                                 merchantUsersColumnVisibility = true;
                             }
-                            newCustomersRow["senderName"] = SOPaymentDetails[i].SenderName;
-                            newCustomersRow["senderPhone"] = SOPaymentDetails[i].SenderPhone;
-                            newCustomersRow["MerchantUserType"] = SOPaymentDetails[i].MerchantUserType;
+                            newPaymentRow["senderName"] = SOPaymentDetails[i].SenderName;
+                            newPaymentRow["senderPhone"] = SOPaymentDetails[i].SenderPhone;
+                            newPaymentRow["MerchantUserType"] = SOPaymentDetails[i].MerchantUserType;
                             if (!string.IsNullOrEmpty(SOPaymentDetails[i].MerchantUserType))
                             {
                                 merchantUserTypeColumnVisibility = true;
                             }
-                            newCustomersRow["AuthenticationCode"] = SOPaymentDetails[i].AuthenticationCode;
+                            newPaymentRow["AuthenticationCode"] = SOPaymentDetails[i].AuthenticationCode;
                             // Compared after Trim and ToUpper, so "true" and " True " also switch
                             // the authentication code column on.
                             if (SOPaymentDetails[i].AuthCodeColumnVisibility.Trim().ToUpper().Equals("TRUE"))
@@ -121,37 +121,37 @@ namespace elriDor
                                 authCodeColumnVisibility = true;
                             }
                             // An empty commission is shown as "0.00" instead of being parsed.
-                            newCustomersRow["commission"] = string.IsNullOrEmpty(SOPaymentDetails[i].commission) ? "0.00" : decimal.Parse(SOPaymentDetails[i].commission).ToString("#0.00##");
+                            newPaymentRow["commission"] = string.IsNullOrEmpty(SOPaymentDetails[i].commission) ? "0.00" : decimal.Parse(SOPaymentDetails[i].commission).ToString("#0.00##");
                             // Only for Cytenex reports of type WALLETTOUTILITIES, the student's
                             // full name replaces the transfer reason.
-                            newCustomersRow["ReasonForTransfer"] = SOPaymentDetails[i].ReportType.ToUpper().Equals("CYTENEXREPORT") && SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOUTILITIES") ? SOPaymentDetails[i].CytenexStudentFullName : SOPaymentDetails[i].ReasonForTransfer;
-                            newCustomersRow["ReferenceNo"] = SOPaymentDetails[i].ReferenceNo;
-                            newCustomersRow["ReceiverName"] = SOPaymentDetails[i].ReceiverName;
-                            newCustomersRow["PAClass"] = SOPaymentDetails[i].PAClass;
-                            newCustomersRow["PAEvent"] = SOPaymentDetails[i].PAEvent;
-                            newCustomersRow["PAStudentFLName"] = SOPaymentDetails[i].PAStudentFLName;                      
-                            newCustomersRow["ALDENORStudentName"] = SOPaymentDetails[i].ALDENORStudentName;
-                            newCustomersRow["GTCACCAPaper"] = SOPaymentDetails[i].GTCACCAPaper;
-                            newCustomersRow["PAQuantity"] = SOPaymentDetails[i].PAQuantity;
-                            newCustomersRow["Fee"] = decimal.Parse(SOPaymentDetails[i].Fee).ToString("#0.00##");
-                            newCustomersRow["Rate"] = decimal.Parse(SOPaymentDetails[i].Rate).ToString("#0.00##") + "%";
+                            newPaymentRow["ReasonForTransfer"] = SOPaymentDetails[i].ReportType.ToUpper().Equals("CYTENEXREPORT") && SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOUTILITIES") ? SOPaymentDetails[i].CytenexStudentFullName : SOPaymentDetails[i].ReasonForTransfer;
+                            newPaymentRow["ReferenceNo"] = SOPaymentDetails[i].ReferenceNo;
+                            newPaymentRow["ReceiverName"] = SOPaymentDetails[i].ReceiverName;
+                            newPaymentRow["PAClass"] = SOPaymentDetails[i].PAClass;
+                            newPaymentRow["PAEvent"] = SOPaymentDetails[i].PAEvent;
+                            newPaymentRow["PAStudentFLName"] = SOPaymentDetails[i].PAStudentFLName;                      
+                            newPaymentRow["ALDENORStudentName"] = SOPaymentDetails[i].ALDENORStudentName;
+                            newPaymentRow["GTCACCAPaper"] = SOPaymentDetails[i].GTCACCAPaper;
+                            newPaymentRow["PAQuantity"] = SOPaymentDetails[i].PAQuantity;
+                            newPaymentRow["Fee"] = decimal.Parse(SOPaymentDetails[i].Fee).ToString("#0.00##");
+                            newPaymentRow["Rate"] = decimal.Parse(SOPaymentDetails[i].Rate).ToString("#0.00##") + "%";
                             // For GULTOMERCHANT, the sender's name is used in place of the
                             // customer's first name. The surname always comes from
                             // CustomerSurname.
-                            newCustomersRow["CustomerName"] = SOPaymentDetails[i].type.ToUpper().Equals("GULTOMERCHANT") ? SOPaymentDetails[i].SenderName + " " + SOPaymentDetails[i].CustomerSurname : SOPaymentDetails[i].CustomerName + " " + SOPaymentDetails[i].CustomerSurname;
-                            newCustomersRow["CustomerID"] = SOPaymentDetails[i].CustomerID;
+                            newPaymentRow["CustomerName"] = SOPaymentDetails[i].type.ToUpper().Equals("GULTOMERCHANT") ? SOPaymentDetails[i].SenderName + " " + SOPaymentDetails[i].CustomerSurname : SOPaymentDetails[i].CustomerName + " " + SOPaymentDetails[i].CustomerSurname;
+                            newPaymentRow["CustomerID"] = SOPaymentDetails[i].CustomerID;
                             // Any type not listed here gets an empty payment type label.
-                            newCustomersRow["PaymentType"] = SOPaymentDetails[i].type.ToUpper().Equals("GULTOMERCHANT") ? "Tuition fee payment (Bank Trsf)"
+                            newPaymentRow["PaymentType"] = SOPaymentDetails[i].type.ToUpper().Equals("GULTOMERCHANT") ? "Tuition fee payment (Bank Trsf)"
                             : SOPaymentDetails[i].type.ToUpper().Equals("PHONETOMERCHANTREQUEST") ? "Tuition fee payment(non ixriRio User who enrolled)"
                             : SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOMERCHANTREQUEST") ? "Tuition fee payment(ixriRio User)"
                             : SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOUTILITIES") ? SOPaymentDetails[i].CytenexPaymentReason + " Payment (Utilities and Services)"
                             : SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOMERCHANTPUSH") ? SOPaymentDetails[i].CytenexPaymentReason + " POS Payment"
                             : SOPaymentDetails[i].type.ToUpper().Equals("WALLETTOMERCHANTPULL") ? SOPaymentDetails[i].CytenexPaymentReason + " Remote Payment" : "";
-                            newCustomersRow["RALVORIASchool"] = SOPaymentDetails[i].RALVORIASchool;
-                            newCustomersRow["RALVORIAStudentName"] = SOPaymentDetails[i].RALVORIAStudentName;
-                            newCustomersRow["RALVORIAAccountCode"] = SOPaymentDetails[i].RALVORIAAccountCode;
-                            newCustomersRow["CytenexGuardianFullName"] = SOPaymentDetails[i].CytenexGuardianFullName;
-                            DS.Tables["SOPaymentDetails"].Rows.Add(newCustomersRow);
+                            newPaymentRow["RALVORIASchool"] = SOPaymentDetails[i].RALVORIASchool;
+                            newPaymentRow["RALVORIAStudentName"] = SOPaymentDetails[i].RALVORIAStudentName;
+                            newPaymentRow["RALVORIAAccountCode"] = SOPaymentDetails[i].RALVORIAAccountCode;
+                            newPaymentRow["CytenexGuardianFullName"] = SOPaymentDetails[i].CytenexGuardianFullName;
+                            DS.Tables["SOPaymentDetails"].Rows.Add(newPaymentRow);
                         }
                         else
                         {
@@ -228,7 +228,7 @@ namespace elriDor
                     PdfReportViewer.LocalReport.DataSources.Clear();
                     XlsReportViewer.LocalReport.EnableExternalImages = true;
                     PdfReportViewer.LocalReport.EnableExternalImages = true;
-                    bool feeColumnVisibilty = false;
+                    bool billNoColumnVisibility = false;
                     // Every layout receives FeeColumnVisibility. Array.Resize keeps element 0 and
                     // adds slots for the layout-specific parameters.
                     ReportParameter[] param = new ReportParameter[1];
@@ -252,9 +252,9 @@ namespace elriDor
                     {
                         // The bill number column depends only on the first record's
                         // ReasonForTransfer being non-empty.
-                        feeColumnVisibilty = string.IsNullOrEmpty(SOPaymentDetails[0].ReasonForTransfer) ? false : true;
+                        billNoColumnVisibility = !string.IsNullOrEmpty(SOPaymentDetails[0].ReasonForTransfer);
                         Array.Resize(ref param, 2);
-                        param[1] = new ReportParameter("BillNoColumnVisibility", feeColumnVisibilty.ToString());
+                        param[1] = new ReportParameter("BillNoColumnVisibility", billNoColumnVisibility.ToString());
                     }
 
                     // The name "dtSOPaymentDetails" must match the dataset name defined inside the
@@ -272,13 +272,13 @@ namespace elriDor
                     // A 17-digit timestamp down to milliseconds. With the merchant ID in front, it
                     // forms the base file name shared by every output of this call.
                     string fileName = DateTime.Now.ToString("yyyyMMddHHmmssfff");
-                    Dictionary<string, string> d = new Dictionary<string, string>();
+                    Dictionary<string, string> reportDetails = new Dictionary<string, string>();
                     Dictionary<string, LocalReport> reports = new Dictionary<string, LocalReport>();
 
                     // The PDF and the Excel file get the same base name. Export adds a running
                     // counter and the extension to keep the file names apart.
-                    d.Add(".pdf", SOPaymentDetails[0].MerchantID + "_" + fileName);
-                    d.Add(".xls", SOPaymentDetails[0].MerchantID + "_" + fileName);
+                    reportDetails.Add(".pdf", SOPaymentDetails[0].MerchantID + "_" + fileName);
+                    reportDetails.Add(".xls", SOPaymentDetails[0].MerchantID + "_" + fileName);
 
                     reports.Add(".pdf", PdfReportViewer.LocalReport);
                     reports.Add(".xls", XlsReportViewer.LocalReport);
@@ -299,24 +299,24 @@ namespace elriDor
                         if (PdfReportViewerCalreRix.LocalReport.ReportPath.Equals(Application.StartupPath + "\\SOPaymentReport - CalreRix.rdlc")
                              && XlsReportViewerCalreRix.LocalReport.ReportPath.Equals(Application.StartupPath + "\\SOPaymentReportPDF - CalreRix.rdlc"))
                         {
-                            ReportParameter[] param1 = new ReportParameter[2];
-                            param1[0] = new ReportParameter("MerchantUserColumnVisibility", merchantUsersColumnVisibility.ToString());
-                            param1[1] = new ReportParameter("MerchantUserTypeColumnVisibility", merchantUserTypeColumnVisibility.ToString());
-                            PdfReportViewerCalreRix.LocalReport.SetParameters(param1);
-                            XlsReportViewerCalreRix.LocalReport.SetParameters(param1);
+                            ReportParameter[] calreRixParam = new ReportParameter[2];
+                            calreRixParam[0] = new ReportParameter("MerchantUserColumnVisibility", merchantUsersColumnVisibility.ToString());
+                            calreRixParam[1] = new ReportParameter("MerchantUserTypeColumnVisibility", merchantUserTypeColumnVisibility.ToString());
+                            PdfReportViewerCalreRix.LocalReport.SetParameters(calreRixParam);
+                            XlsReportViewerCalreRix.LocalReport.SetParameters(calreRixParam);
                         }
 
                         // The keys ".pdfCalreRix" and ".xlsCalreRix" tell Export to render again,
                         // and Export maps these keys back to the .pdf and .xls extensions.
-                        d.Add(".pdfCalreRix", SOPaymentDetails[0].MerchantID + "_" + fileName);
-                        d.Add(".xlsCalreRix", SOPaymentDetails[0].MerchantID + "_" + fileName);
+                        reportDetails.Add(".pdfCalreRix", SOPaymentDetails[0].MerchantID + "_" + fileName);
+                        reportDetails.Add(".xlsCalreRix", SOPaymentDetails[0].MerchantID + "_" + fileName);
 
                         reports.Add(".pdfCalreRix", XlsReportViewerCalreRix.LocalReport);
                         reports.Add(".xlsCalreRix", PdfReportViewerCalreRix.LocalReport);
 
                     }
 
-                    filePaths = this.Export(reports, d);
+                    filePaths = this.Export(reports, reportDetails);
                     Log("generateRdlcReport", "END", "Reports generated on " + filePaths, DateTime.Now);
                 }
                 else
@@ -410,7 +410,7 @@ namespace elriDor
                         RenderingExtension xlsRenderingExtension = null;
                         // The extension list is only used to check that the report can be
                         // rendered. Rendering itself asks for "Excel" by name.
-                        RenderingExtension[] renderingExtensions = ((Report)(reports[reportDetail.Key])).ListRenderingExtensions();
+                        RenderingExtension[] renderingExtensions = reports[reportDetail.Key].ListRenderingExtensions();
                         switch (reportDetail.Key)
                         {
                             case ".xls":
@@ -430,8 +430,8 @@ namespace elriDor
                     // For example, the first file could be <exe
                     // folder>/SOReports/yyyy/MM/dd/<MerchantID>_<timestamp>_0.pdf. CreateDirectory
                     // does nothing if the folder already exists.
-                    string AppExecSp = Path.GetDirectoryName(Application.ExecutablePath);
-                    string currDay = AppExecSp + @"/SOReports/" + DateTime.Now.ToString("yyyy")
+                    string executePath = Path.GetDirectoryName(Application.ExecutablePath);
+                    string currDay = executePath + @"/SOReports/" + DateTime.Now.ToString("yyyy")
                                     + @"/" + DateTime.Now.ToString("MM") + @"/" + DateTime.Now.ToString("dd");
                     Directory.CreateDirectory(currDay);
                     // pathName collects every path followed by a comma, while filePaths holds only
