@@ -690,11 +690,11 @@ namespace elriDor
                         if (i == 0)
                         {
                             string merchantID = (dr["MerchantID"] == DBNull.Value) ? "" : dr["MerchantID"].ToString();
-                            string picEx = (dr["ImageUrl"] == DBNull.Value) ? "" : dr["ImageUrl"].ToString();
+                            string logoBlob = (dr["ImageUrl"] == DBNull.Value) ? "" : dr["ImageUrl"].ToString();
 
                             // If the download fails, pic is null, nothing is saved, and the rows
                             // point at a logo file that does not exist.
-                            byte[] pic = this.ExportFromContainer(picEx);
+                            byte[] pic = this.ExportFromContainer(logoBlob);
 
                             string exepath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
                             string folderPath = exepath + "\\MerchantsImage";
@@ -833,10 +833,9 @@ namespace elriDor
 
                 byte[] data = null;
 
-                string[] spl = new string[2];
                 // Splitting into at most two parts keeps any further slashes inside the blob name,
                 // so "logos/a/b.png" gives container "logos" and blob "a/b.png".
-                spl = Blob.Split(new Char[] { '/' }, 2);
+                string[] spl = Blob.Split(new Char[] { '/' }, 2);
 
                 if (spl.Count() == 2)
                 {
@@ -910,19 +909,19 @@ namespace elriDor
                         // "Top 1.SAS_Token" parses as TOP 1 followed by the column, and ordering
                         // by the first selected column takes the highest token value, not the
                         // latest one added.
-                        string sqlIns = " select Top 1.SAS_Token from Blob_SAS_Tokens where Token_Status=@Token_Status and System=@System order by 1 desc";
+                        string sqlQuery = " select Top 1.SAS_Token from Blob_SAS_Tokens where Token_Status=@Token_Status and System=@System order by 1 desc";
 
 
-                        SqlCommand cmdIns = new SqlCommand(sqlIns, dbConnection);
+                        SqlCommand cmd = new SqlCommand(sqlQuery, dbConnection);
 
-                        cmdIns.Parameters.Clear();
-                        cmdIns.Parameters.AddWithValue("@Token_Status", "Active");
-                        cmdIns.Parameters.AddWithValue("@System", "BO");
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.AddWithValue("@Token_Status", "Active");
+                        cmd.Parameters.AddWithValue("@System", "BO");
 
-                        SqlDataReader dr1 = cmdIns.ExecuteReader();
-                        while (dr1.Read())
+                        SqlDataReader dr = cmd.ExecuteReader();
+                        while (dr.Read())
                         {
-                            token = (dr1["SAS_Token"] == DBNull.Value) ? "" : dr1["SAS_Token"].ToString();
+                            token = (dr["SAS_Token"] == DBNull.Value) ? "" : dr["SAS_Token"].ToString();
                         }
 
                         dbConnection.Close();
