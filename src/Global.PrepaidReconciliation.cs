@@ -20,7 +20,7 @@ namespace elriDor
             SqlConnection con = null;
             SqlTransaction trans = null;
 
-            bool _Empty = false;
+            bool isEmpty = false;
             try
             {
                 string status = "";
@@ -76,7 +76,7 @@ namespace elriDor
                     // run while a reader is open on the same connection.
                     if (!rd.HasRows)
                     {
-                        _Empty = true;
+                        isEmpty = true;
                         rd.Close();
                     }
                     else
@@ -91,7 +91,7 @@ namespace elriDor
 
                     // Commit happens only when the procedure returned a row, so a run that returns
                     // nothing is undone even though the procedure itself raised no error.
-                    if (_Empty == false)
+                    if (isEmpty == false)
                     {
                         trans.Commit();
                         // The connection is closed right after commit so the balance log and the

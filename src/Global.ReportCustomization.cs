@@ -486,9 +486,9 @@ namespace elriDor
 
                                         dynamic dynamicAdditionalInfo = Json.Decode("{\"fields\":" + SOPaymentDetail.AdditionalInfo + "}");
                                         string customizationRALVORIASchool = merchant.SOReportCustomizations["RALVORIASchool"];
-                                        string ralvoRiaSchool = dynamicAdditionalInfo.fields[customizationRALVORIASchool];
+                                        string ralvoriaSchool = dynamicAdditionalInfo.fields[customizationRALVORIASchool];
 
-                                        SOPaymentDetail.RALVORIASchool = ralvoRiaSchool;
+                                        SOPaymentDetail.RALVORIASchool = ralvoriaSchool;
 
                                     }
                                     else if (SOPaymentDetail.type.ToUpper().Contains("WALLETTOMERCH"))
@@ -521,9 +521,9 @@ namespace elriDor
                                     {
                                         dynamic dynamicAdditionalInfo = Json.Decode("{\"fields\":" + SOPaymentDetail.AdditionalInfo + "}");
                                         string customizationRALVORIAAccnt = merchant.SOReportCustomizations["RALVORIAAccountCode"];
-                                        string ralvoRiaAccnt = dynamicAdditionalInfo.fields[customizationRALVORIAAccnt];
+                                        string ralvoriaAccnt = dynamicAdditionalInfo.fields[customizationRALVORIAAccnt];
 
-                                        SOPaymentDetail.RALVORIAAccountCode = ralvoRiaAccnt;
+                                        SOPaymentDetail.RALVORIAAccountCode = ralvoriaAccnt;
 
                                     }
                                     else if (SOPaymentDetail.type.ToUpper().Contains("WALLETTOMERCH"))

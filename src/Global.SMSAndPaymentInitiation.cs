@@ -111,9 +111,8 @@ namespace elriDor
                 string udh = "050003C8";
                 int intCharacters;
                 long MaxTo;
-                long startIndex;
                 intCharacters = Strings.Len(strMessage);
-                Seg = Math.Ceiling((double)intCharacters / (double)153).ToString().Split(new char[] { '.' });
+                Seg = Math.Ceiling((double)intCharacters / 153).ToString().Split(new char[] { '.' });
                 if (strMessage.Length >= 153)
                 {
                     for (i = 1; i <= 153; i++)
@@ -722,14 +721,14 @@ namespace elriDor
                             };
                             PaymentResponse paymentResponse = null;
 
-                            bool caller = true;
+                            bool isTimedOut = true;
                             int callattempts = 0;
-                            while (caller)
+                            while (isTimedOut)
                             {
                                 //API call
                                 callWebService(ref restAPIRequest);
                                 callattempts++;
-                                caller = (restAPIRequest.response.Contains("\"ErrorCode\":\"2900\"") || restAPIRequest.response.Contains("Unknown Error")) && callattempts < 5;
+                                isTimedOut = (restAPIRequest.response.Contains("\"ErrorCode\":\"2900\"") || restAPIRequest.response.Contains("Unknown Error")) && callattempts < 5;
                             }
                             if (isTrace)
                             {
